@@ -436,10 +436,10 @@ namespace HPWPD.Utils
             bool isMainDevice = false;
             // Takes the last path segment of the key name. Any subkey with no serial number falls
             // back to this segment below.
-            string LastKeyName = deviceKey.Name.Substring(deviceKey.Name.LastIndexOf("\\") + 1);
+            string LastKeyName = deviceKey.Name.TrimEnd('\\').Substring(deviceKey.Name.TrimEnd('\\').LastIndexOf("\\") + 1);
             // A key named "Devices" is the main device, and it is listed only on an IXVEVO
             // machine.
-            if (LastKeyName == "Devices")
+            if (string.Compare(LastKeyName, "Devices", true) == 0)
             {
                 if (SysInfo.IsHPMachine)
                 {
