@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Web.Script.Serialization;
 using Hp.Bridge.Client.SDKs.DeviceDetectionSDK.JsonObjects;
 using IXVEVO.SupportFramework.Common.Utilities;
 using IXVEVO.SupportFramework.Service.Utilities;
@@ -63,6 +64,8 @@ namespace HPWPD.Utils
             using (RegistryKey devicesKey = Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath, true))
             {
                 if (devicesKey == null) return;
+                // DeviceInfo is not public, which DataContractJsonSerializer (SerializeUtil) requires.
+                JavaScriptSerializer json = new JavaScriptSerializer();
                 foreach (string keyName in devicesKey.GetSubKeyNames())
                 {
                     using (RegistryKey printerKey = devicesKey.OpenSubKey(keyName, true))
@@ -72,14 +75,14 @@ namespace HPWPD.Utils
                         if (!string.IsNullOrEmpty((string)printerKey.GetValue("ProductLineCode", string.Empty)) || retryCount >= MaxPIDSRetryCount) continue;
 
                         DeviceInfo request = new DeviceInfo { ProductNumber = (string)printerKey.GetValue("ProductNumber", string.Empty), SerialNumber = (string)printerKey.GetValue("SerialNumber", keyName) };
-                        string answer = AWS.WebPost(SerializeUtil.Serialize(request), "GetProductInfo", AWS.WebHostV1);
+                        string answer = AWS.WebPost(json.Serialize(request), "GetProductInfo", AWS.WebHostV1);
                         if (string.IsNullOrEmpty(answer))
                         {
                             if (DebugLog.IsDebug) DebugLog.LogDebugMessage("HPSADeviceUtils - no product info for " + request.SerialNumber);
                             printerKey.SetValue("PIDSRetryCount", (retryCount + 1).ToString());
                             continue;
                         }
-                        SaveValues(printerKey, SerializeUtil.Deserialize<DeviceInfo>(answer), "ProductLineCode", "ProductSeriesOid", "ProductNameOid", "ProductType");
+                        SaveValues(printerKey, json.Deserialize<DeviceInfo>(answer), "ProductLineCode", "ProductSeriesOid", "ProductNameOid", "ProductType");
                         printerKey.DeleteValue("PIDSRetryCount", false);
                     }
                 }

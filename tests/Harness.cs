@@ -90,27 +90,35 @@ namespace Tests
             string temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(temp);
             Process service = null;
-            if (withService)
+            try
             {
-                ManualResetEvent listening = new ManualResetEvent(false);
-                service = Start("StateService.exe", string.Empty, temp, null, line =>
+                if (withService)
                 {
-                    if (line.StartsWith("Listening")) listening.Set();
-                    else lock (result) result.Requests.Add(line);
-                });
-                Assert.True(listening.WaitOne(30000), "StateService did not start");
+                    ManualResetEvent listening = new ManualResetEvent(false);
+                    service = Start("StateService.exe", string.Empty, temp, null, line =>
+                    {
+                        if (line.StartsWith("Listening")) listening.Set();
+                        else lock (result) result.Requests.Add(line);
+                    });
+                    Assert.True(listening.WaitOne(30000), "StateService did not start");
+                }
+                using (Process app = Start("HPWPD.exe", "\"" + link + "\"", temp, devicesFile, null))
+                {
+                    if (whileRunning != null) whileRunning(result);
+                    bool ended = app.WaitForExit(60000);
+                    if (!ended) app.Kill();
+                    Assert.True(ended, "HPWPD did not end");
+                    Assert.Equal(0, app.ExitCode);
+                }
             }
-            using (Process app = Start("HPWPD.exe", "\"" + link + "\"", temp, devicesFile, null))
+            finally
             {
-                if (whileRunning != null) whileRunning(result);
-                Assert.True(app.WaitForExit(60000), "HPWPD did not end");
-                Assert.Equal(0, app.ExitCode);
-            }
-            if (service != null)
-            {
-                service.Kill();
-                service.WaitForExit();
-                service.Dispose();
+                if (service != null)
+                {
+                    service.Kill();
+                    service.WaitForExit();
+                    service.Dispose();
+                }
             }
             foreach (string request in result.Requests.Where(r => r.StartsWith("SetStateData ")))
             {
