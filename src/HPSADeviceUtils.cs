@@ -75,7 +75,7 @@ namespace HPWPD.Utils
                         if (!string.IsNullOrEmpty((string)printerKey.GetValue("ProductLineCode", string.Empty)) || retryCount >= MaxPIDSRetryCount) continue;
 
                         DeviceInfo request = new DeviceInfo { ProductNumber = (string)printerKey.GetValue("ProductNumber", string.Empty), SerialNumber = (string)printerKey.GetValue("SerialNumber", keyName) };
-                        string answer = AWS.WebPost(json.Serialize(request), "GetProductInfo", AWS.WebHostV1);
+                        string answer = AWS.WebPost(json.Serialize(new { request.ProductNumber, request.SerialNumber }), "GetProductInfo", AWS.WebHostV1);
                         if (string.IsNullOrEmpty(answer))
                         {
                             if (DebugLog.IsDebug) DebugLog.LogDebugMessage("HPSADeviceUtils - no product info for " + request.SerialNumber);
