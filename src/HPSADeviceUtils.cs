@@ -74,11 +74,11 @@ namespace HPWPD.Utils
                         int.TryParse((string)printerKey.GetValue("PIDSRetryCount", "0"), out retryCount);
                         if (!string.IsNullOrEmpty((string)printerKey.GetValue("ProductLineCode", string.Empty)) || retryCount >= MaxPIDSRetryCount) continue;
 
-                        DeviceInfo request = new DeviceInfo { ProductNumber = (string)printerKey.GetValue("ProductNumber", string.Empty), SerialNumber = (string)printerKey.GetValue("SerialNumber", keyName) };
-                        string answer = AWS.WebPost(json.Serialize(new { request.ProductNumber, request.SerialNumber }), "GetProductInfo", AWS.WebHostV1);
+                        string serialNumber = (string)printerKey.GetValue("SerialNumber", keyName);
+                        string answer = AWS.WebPost(json.Serialize(new { ProductNumber = (string)printerKey.GetValue("ProductNumber", string.Empty), SerialNumber = serialNumber }), "GetProductInfo", AWS.WebHostV1);
                         if (string.IsNullOrEmpty(answer))
                         {
-                            if (DebugLog.IsDebug) DebugLog.LogDebugMessage("HPSADeviceUtils - no product info for " + request.SerialNumber);
+                            if (DebugLog.IsDebug) DebugLog.LogDebugMessage("HPSADeviceUtils - no product info for " + serialNumber);
                             printerKey.SetValue("PIDSRetryCount", (retryCount + 1).ToString());
                             continue;
                         }
