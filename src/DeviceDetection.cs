@@ -503,10 +503,12 @@ namespace HPWPD.Utils
             if (isRemote)
             {
                 // A remote device counts as active when its local twin key is active.
-                RegistryKey devicePrinterKey = Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath + LastKeyName);
-                if (devicePrinterKey != null && string.Compare((string)devicePrinterKey.GetValue("Active", "False"), "True", true) == 0)
+                using (RegistryKey devicePrinterKey = Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath + LastKeyName))
                 {
-                    isActive = "True";
+                    if (devicePrinterKey != null && string.Compare((string)devicePrinterKey.GetValue("Active", "False"), "True", true) == 0)
+                    {
+                        isActive = "True";
+                    }
                 }
             }
             else if (isMainDevice)
