@@ -564,7 +564,7 @@ namespace HPWPD.Utils
             string devicetype = (string)deviceKey.GetValue("ProductType", "1");
             string productlineCode = (string)deviceKey.GetValue("ProductLineCode", string.Empty);
             string productSeriesOid = (string)deviceKey.GetValue("ProductSeriesOid", string.Empty);
-            string listNameOid = (string)deviceKey.GetValue("ProductNameOid", string.Empty);
+            string productNameOid = (string)deviceKey.GetValue("ProductNameOid", string.Empty);
             string productType = (string)deviceKey.GetValue("ProductType", "1");
             string detectMethod = FormatDetectMethod((string)deviceKey.GetValue("DetectMethod", string.Empty));
             string serialNumber = (string)deviceKey.GetValue("SimulateSerial", deviceKey.GetValue("SerialNumber", string.Empty));
@@ -579,7 +579,7 @@ namespace HPWPD.Utils
             // numeric, and the ProductType default "1" provides that.
             string deviceStr = "{\"Pn\": \"" + HttpUtility.UrlEncode(FormatProductNumber(productNumber)) + "\",\"Sn\": \"" + serialNumber + "\",\"Pl\": \"" + productlineCode
                               + "\",\"PName\": \"" + HttpUtility.UrlEncode(productName) + "\",\"sOid\": \"" + productSeriesOid
-                              + "\",\"pOid\": \"" + listNameOid + (isMainDevice ? "\",\"SysID\": \"" + SysInfo.SysID : string.Empty) 
+                              + "\",\"pOid\": \"" + productNameOid + (isMainDevice ? "\",\"SysID\": \"" + SysInfo.SysID : string.Empty) 
                               + "\",\"Managed\": " + managed
                               + ",\"Type\": " + productType
                               + ",\"DetectMethod\": \"" + detectMethod
