@@ -561,7 +561,6 @@ namespace HPWPD.Utils
             // Simulate* values, when present, override the real product number and serial.
             string productNumber = (string)deviceKey.GetValue("SimulateSKU", deviceKey.GetValue("ProductNumber", string.Empty));
             string productName = (string)deviceKey.GetValue("ProductName", string.Empty);
-            string devicetype = (string)deviceKey.GetValue("ProductType", "1");
             string productlineCode = (string)deviceKey.GetValue("ProductLineCode", string.Empty);
             string productSeriesOid = (string)deviceKey.GetValue("ProductSeriesOid", string.Empty);
             string productNameOid = (string)deviceKey.GetValue("ProductNameOid", string.Empty);
